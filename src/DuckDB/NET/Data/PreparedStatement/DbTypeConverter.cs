@@ -26,43 +26,43 @@ internal static partial class DbTypeConverter
     {
         // Bundles what the helpers need for their checks and for the error message, so each helper
         // takes one argument for it.
-        var refusal = new Target(dbType, duckDBType, parameter);
+        var target = new Target(dbType, duckDBType, parameter);
 
         return dbType switch
         {
-            DbType.SByte => ToNumber<sbyte>(item, refusal),
-            DbType.Int16 => ToNumber<short>(item, refusal),
-            DbType.Int32 => ToNumber<int>(item, refusal),
-            DbType.Int64 => ToNumber<long>(item, refusal),
+            DbType.SByte => ToNumber<sbyte>(item, target),
+            DbType.Int16 => ToNumber<short>(item, target),
+            DbType.Int32 => ToNumber<int>(item, target),
+            DbType.Int64 => ToNumber<long>(item, target),
 
-            DbType.Byte => ToNumber<byte>(item, refusal),
-            DbType.UInt16 => ToNumber<ushort>(item, refusal),
-            DbType.UInt32 => ToNumber<uint>(item, refusal),
-            DbType.UInt64 => ToNumber<ulong>(item, refusal),
+            DbType.Byte => ToNumber<byte>(item, target),
+            DbType.UInt16 => ToNumber<ushort>(item, target),
+            DbType.UInt32 => ToNumber<uint>(item, target),
+            DbType.UInt64 => ToNumber<ulong>(item, target),
 
             // Int128 and UInt128 pass through unchanged; anything else is read as a BigInteger.
-            DbType.VarNumeric => item is Int128 or UInt128 ? item : ToNumber<BigInteger>(item, refusal),
+            DbType.VarNumeric => item is Int128 or UInt128 ? item : ToNumber<BigInteger>(item, target),
 
-            DbType.Single => ToNumber<float>(item, refusal),
-            DbType.Double => ToNumber<double>(item, refusal),
+            DbType.Single => ToNumber<float>(item, target),
+            DbType.Double => ToNumber<double>(item, target),
             DbType.Currency or
-            DbType.Decimal => ToNumber<decimal>(item, refusal),
+            DbType.Decimal => ToNumber<decimal>(item, target),
 
             DbType.AnsiString or
             DbType.String or
             DbType.AnsiStringFixedLength or
             DbType.StringFixedLength or
-            DbType.Xml => ToText(item, refusal),
+            DbType.Xml => ToText(item, target),
 
-            DbType.Boolean => item is bool ? item : throw Refuse(item, refusal, typeof(bool)),
-            DbType.Guid => item is Guid ? item : throw Refuse(item, refusal, typeof(Guid)),
-            DbType.Binary => item is byte[] ? item : throw Refuse(item, refusal, typeof(byte[])),
+            DbType.Boolean => item is bool ? item : throw Refuse(item, target, typeof(bool)),
+            DbType.Guid => item is Guid ? item : throw Refuse(item, target, typeof(Guid)),
+            DbType.Binary => item is byte[] ? item : throw Refuse(item, target, typeof(byte[])),
 
-            DbType.Date => ToDate(item, refusal),
-            DbType.Time => ToTime(item, refusal),
+            DbType.Date => ToDate(item, target),
+            DbType.Time => ToTime(item, target),
             DbType.DateTime or
-            DbType.DateTime2 => ToTimestamp(item, refusal),
-            DbType.DateTimeOffset => ToTimestampWithTimeZone(item, refusal),
+            DbType.DateTime2 => ToTimestamp(item, target),
+            DbType.DateTimeOffset => ToTimestampWithTimeZone(item, target),
 
             // Any other DbType passes the value through.
             _ => item
