@@ -11,7 +11,7 @@ namespace DuckDB.NET.Data.Functions;
 
 internal sealed class ObjectTableFunctionScan(IEnumerator rows, Action<object, IDuckDBDataWriter[], ulong> write, int[] projected, int columnCount) : TableFunctionScan
 {
-    private readonly IDuckDBDataWriter[] allWriters = CreateNullDataWriter(columnCount);
+    private readonly IDuckDBDataWriter[] allWriters = CreateNullDataWriters(columnCount);
 
     public override ulong Fill(VectorDataWriterBase[] writers, ulong maxRows)
     {
@@ -33,7 +33,7 @@ internal sealed class ObjectTableFunctionScan(IEnumerator rows, Action<object, I
 
     public override void Dispose() => (rows as IDisposable)?.Dispose();
 
-    private static IDuckDBDataWriter[] CreateNullDataWriter(int columnCount)
+    private static IDuckDBDataWriter[] CreateNullDataWriters(int columnCount)
     {
         var writers = new IDuckDBDataWriter[columnCount];
         Array.Fill<IDuckDBDataWriter>(writers, NullDataWriter.Instance);
